@@ -1,6 +1,5 @@
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Common.Colors;
-using LorsaRa.Common.Display;
 using LorsaRa.Lighting.Materials;
 using LorsaRa.Modelling.Scene.Nodes;
 namespace LorsaRa.Lighting.GeometricalOptics

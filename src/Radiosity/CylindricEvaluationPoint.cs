@@ -3,10 +3,8 @@ using LorsaRa.Math;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.Functions;
-using LorsaRa.Common.Profiling;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Lighting.Scene.Nodes;
-using LorsaRa.Lighting.Lights;
 
 namespace LorsaRa.Lighting.Radiosity
 {

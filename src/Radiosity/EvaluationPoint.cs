@@ -5,10 +5,8 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Common.Collections;
-using LorsaRa.Common.Profiling;
 using LorsaRa.Math.Functions;
 using LorsaRa.Lighting.Scene.Nodes;
-using LorsaRa.Lighting.Lights;
 
 namespace LorsaRa.Lighting.Radiosity
 {

@@ -1,7 +1,6 @@
 using System;
 using LorsaRa.Common.XML;
 using LorsaRa.Math.LinearAlgebra;
-using LorsaRa.Math.Numeric.Primitives;
 
 namespace LorsaRa.Lighting.Radiosity
 {

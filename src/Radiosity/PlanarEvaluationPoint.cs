@@ -7,10 +7,8 @@ using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
 using LorsaRa.Math.Functions;
-using LorsaRa.Common.Profiling;
 using LorsaRa.Modelling.Scene.Nodes;
 using LorsaRa.Lighting.Scene.Nodes;
-using LorsaRa.Lighting.Lights;
 
 namespace LorsaRa.Lighting.Radiosity
 {

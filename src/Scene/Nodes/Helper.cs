@@ -3,9 +3,7 @@ using LorsaRa.Math.Functions;
 using LorsaRa.Lighting.Materials;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Math.LinearAlgebra.Geometry.D3;
-using LorsaRa.Modelling.Scene.Converters;
 using LorsaRa.Modelling.Scene.Nodes;
-using LorsaRa.Modelling.Scene.Visitors;
 namespace LorsaRa.Lighting.Scene.Nodes
 {
 	/// <summary>

@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using LorsaRa.Common.Colors;
+using LorsaRa.Common.XML;
+using LorsaRa.Lighting;
+using LorsaRa.Lighting.GeometricalOptics;
+using LorsaRa.Lighting.Materials;
+using LorsaRa.Lighting.Radiosity;
+using LorsaRa.Lighting.Scene.Nodes;
+using LorsaRa.Math.Functions;
+using LorsaRa.Math.Geometry;
+using LorsaRa.Math.LinearAlgebra;
+using LorsaRa.Math.LinearAlgebra.Geometry;
+using LorsaRa.Math.LinearAlgebra.Geometry.Channels;
+using LorsaRa.Modelling.Geometries;
+using LorsaRa.Modelling.Scene.Nodes;
+
+namespace Example
+{
+    /// <summary>
+    /// A Lambertian luminous intensity distribution: 1000 / pi * cos(gamma) cd per 1000 lm below 90 degrees.
+    /// </summary>
+    class Lambertian : IFunction2<double, double>
+    {
+        public double Evaluate(double c, double gamma)
+        {
+            return gamma < Math.PI / 2 ? 1000 / Math.PI * Math.Cos(gamma) : 0;
+        }
+    }
+
+    static class Program
+    {
+        static void Main()
+        {
+            RayTracing();
+        }
+
+        static void RayTracing()
+        {
+            Console.WriteLine("== Ray casting and ray tracing");
+            var root = new GroupNode<Vector3>();
+            // Both plates face the viewer at z = 5 (normal +Z); the glass one is in front.
+            root.Add(new GeometryNode(new Rectangle(new Vector3(-1, -1, 0), new Vector3(2, 0, 0), new Vector3(0, 2, 0)),
+                new IlluminationMaterial(new ColorScRGB(1, 0, 0), null, 1.0, 0.0)));
+            root.Add(new GeometryNode(new Rectangle(new Vector3(-1, -1, 1), new Vector3(2, 0, 0), new Vector3(0, 2, 0)),
+                new IlluminationMaterial(new ColorScRGB(1, 1, 1), null, 1.5, 1.0)));
+            var background = new ColorScRGB(0.1f, 0.2f, 0.3f);
+            var cast = new IlluminatedRayCast(root) { BackgroundColor = background };
+            var trace = new IlluminatedRayTrace(root) { BackgroundColor = background };
+            var ray = new Ray(new Vector3(0, 0, 5), new Vector3(0, 0, -1));
+            var miss = new Ray(new Vector3(5, 5, 5), new Vector3(0, 0, -1));
+            Console.WriteLine("cast:  hit {0}, miss {1}", cast.Traverse(ray), cast.Traverse(miss));
+            Console.WriteLine("trace: hit {0}, miss {1}", trace.Traverse(ray), trace.Traverse(miss));
+        }
+    }
+}
