@@ -25,7 +25,7 @@ namespace LorsaRa.Lighting.GeometricalOptics
             double eta = n1 / n2;
             // Under a negative square-root argument (total internal reflection) the result holds
             // NaN components; callers get no separate signal.
-            return eta * c1 * System.Math.Sqrt(1 + eta * (c1 * c1 - 1)) * normal - eta * direction;
+            return eta * direction + (System.Math.Sqrt(1 - eta * eta * (1 - c1 * c1)) - eta * c1) * normal;
         }
 
         /// <summary>
@@ -43,7 +43,8 @@ namespace LorsaRa.Lighting.GeometricalOptics
             if (n > 100)
                 return 1.0;
 
-            double c1 = direction.DotProduct(normal);
+            // The cosine's sign depends on the side hit; the formula takes its absolute value.
+            double c1 = System.Math.Abs(direction.DotProduct(normal));
             double g = n * n - 1 + c1 * c1;
 
             if (g < 0)

@@ -49,7 +49,7 @@ namespace LorsaRa.Lighting.GeometricalOptics
 
             // The refraction uses the index before and after this surface; the direction is not
             // normalized here.
-            Vector3 refractionVector = Helper.RefractionVector(ray.Path.Direction, intersection.Normal, preRefractiveIndex, actRefractiveIndex);
+            Vector3 refractionVector = Helper.RefractionVector(ray.Path.Direction, intersection.Normal, preRefractiveIndex, _actualRefractiveIndex);
             Vector3 refractionOrigin = intersection.Point + refractionVector * ray.Tolerance;
 
             Ray refractionRay = new Ray(refractionOrigin, refractionVector, ray.Tolerance);

@@ -52,9 +52,9 @@ namespace LorsaRa.Lighting.GeometricalOptics
                     if (intersectedMaterial == null)
                     {
                         // The depth must be restored on every early exit, or later rays would
-                        // start at a deeper level.
+                        // start at a deeper level. The node gives its default colour, as in RayCast.
                         _branchDepth--;
-                        return BackgroundColor;
+                        return resultingColor;
                     }
 
                     // Absorbed plus transmitted sum to 1; the transmitted part scales both
