@@ -34,6 +34,7 @@ namespace Example
         static void Main()
         {
             RayTracing();
+            Materials();
         }
 
         static void RayTracing()
@@ -52,6 +53,16 @@ namespace Example
             var miss = new Ray(new Vector3(5, 5, 5), new Vector3(0, 0, -1));
             Console.WriteLine("cast:  hit {0}, miss {1}", cast.Traverse(ray), cast.Traverse(miss));
             Console.WriteLine("trace: hit {0}, miss {1}", trace.Traverse(ray), trace.Traverse(miss));
+        }
+
+        static void Materials()
+        {
+            Console.WriteLine("== Illumination materials");
+            var material = new IlluminationMaterial(new ColorScRGB(0.8f, 0.4f, 0.2f), null, 1.5, 0.5) { Reflectance = 0.6 };
+            Console.WriteLine("colour {0}, reflectance {1}: spectrum {2}", material.Color, material.Reflectance, material.ReflectanceSpectrum);
+            material.Fill.Color = new ColorScRGB(0, 0, 1);
+            Console.WriteLine("colour {0}, reflectance {1}: spectrum {2}", material.Color, material.Reflectance, material.ReflectanceSpectrum);
+            Console.WriteLine("properties: {0}", string.Join(", ", material.AvailableProperties.Select(p => p.Name + " = \"" + p.DisplayName + "\"")));
         }
     }
 }
