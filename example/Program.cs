@@ -35,6 +35,8 @@ namespace Example
         {
             RayTracing();
             Materials();
+            var root = RadiosityScene();
+            var radiosity = Radiosity(root);
         }
 
         static void RayTracing()
@@ -63,6 +65,61 @@ namespace Example
             material.Fill.Color = new ColorScRGB(0, 0, 1);
             Console.WriteLine("colour {0}, reflectance {1}: spectrum {2}", material.Color, material.Reflectance, material.ReflectanceSpectrum);
             Console.WriteLine("properties: {0}", string.Join(", ", material.AvailableProperties.Select(p => p.Name + " = \"" + p.DisplayName + "\"")));
+        }
+
+        /// <summary>
+        /// Mesh parameters of the given step, declaring a points channel "Illumination".
+        /// </summary>
+        static SurfaceMeshParameters<Vector3> MeshParameters(double step)
+        {
+            return new SurfaceMeshParameters<Vector3>(new UniformParametricCurveMesher(step), new UniformParametricSurfaceMesher(step),
+                new ChannelSetDeclaration<Vector3>(CommonChannels<Vector3>.Position),
+                new ChannelSetDeclaration<Vector3>(CommonChannels<Vector3>.Position, new ChannelDeclaration<Vector3>("Illumination")));
+        }
+
+        /// <summary>
+        /// A grey floor (normal +Y) and wall (normal -X), and a 1000 lm light 2 above the floor facing down.
+        /// </summary>
+        static GroupNode<Vector3> RadiosityScene()
+        {
+            var root = new GroupNode<Vector3>();
+            root.Add(new GeometryNode(new Rectangle(new Vector3(-2, 0, -2), new Vector3(0, 0, 4), new Vector3(4, 0, 0)),
+                new IlluminationMaterial(new ColorScRGB(0.5f, 0.5f, 0.5f), null) { Reflectance = 0.5 }));
+            root.Add(new GeometryNode(new Rectangle(new Vector3(2, 0, -2), new Vector3(0, 0, 4), new Vector3(0, 3, 0)),
+                new IlluminationMaterial(new ColorScRGB(0.5f, 0.5f, 0.5f), null) { Reflectance = 0.5 }));
+            var light = new GeometryNode(new Rectangle(new Vector3(-0.1, 2, -0.1), new Vector3(0.2, 0, 0), new Vector3(0, 0, 0.2)), null);
+            light.SetLuminousCharacteristic(new Lambertian());
+            light.SetLuminousFlux(1000);
+            root.Add(light);
+            return root;
+        }
+
+        static Radiosity Radiosity(GroupNode<Vector3> root)
+        {
+            Console.WriteLine("== Radiosity");
+            var parameters = MeshParameters(1.0);
+            var illuminated = root.IlluminatedGeometries(parameters, null).ToList();
+            var luminescents = root.LuminescentGeometries(parameters, null).ToList();
+            string stage = null;
+            double last = 0;
+            var radiosity = new Radiosity(new ISceneNode<Vector3>[] { root }, luminescents, illuminated, iterations: 1,
+                progressReporter: (progress, text) =>
+                {
+                    if (text != stage)
+                        Console.WriteLine("progress {0,5:0.#} %: {1}", progress, stage = text);
+                    last = progress;
+                    return true;
+                });
+            Console.WriteLine("computed: {0}, progress {1:0.#} %", radiosity.Compute(), last);
+            var floor = illuminated[0].SurfaceElements.ToList();
+            var wall = illuminated[1].SurfaceElements.ToList();
+            Console.WriteLine("{0} floor and {1} wall elements", floor.Count, wall.Count);
+            foreach (var element in floor.Where(e => e.Position.X3 == 0.5 && e.Position.X1 > 0).Concat(wall.Where(e => e.Position.X3 == 0.5)))
+                Console.WriteLine("element at {0}: direct {1:0.00} lx", element.Position, element.DirectIllumination.X1);
+            Console.WriteLine("min {0:0.00} lx, max {1:0.00} lx", radiosity.MinIllumination, radiosity.MaxIllumination);
+            Console.WriteLine("wall gained by reflection: {0:0.00} lx in all, {1:0.00} lx at most",
+                wall.Sum(e => e.ReflectedIllumination.X1), wall.Max(e => e.ReflectedIllumination.X1));
+            return radiosity;
         }
     }
 }

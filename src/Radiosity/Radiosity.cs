@@ -74,9 +74,8 @@ namespace LorsaRa.Lighting.Radiosity
             // Zero iterations means direct illumination only; no view-factor cache is created and
             // no reflected pass runs.
             Iterations = iterations;
-            // Compared as a squared distance in the illuminance code but as a plain distance in
-            // the view factor, so 0.1 rejects light closer than about 0.316 there and reflections
-            // closer than 0.1 squared.
+            // Both the illuminance code and the view factor compare squared distances with its
+            // square, so 0.1 rejects light and reflections closer than 0.1.
             MinAcceptedDistance = minAcceptedDistance;
 
             ProgressReporter = progressReporter;
@@ -401,7 +400,7 @@ namespace LorsaRa.Lighting.Radiosity
             double distanceSquared = direction.NormSquared;
 
             // if too close, return
-            if (distanceSquared >= MinAcceptedDistance)
+            if (distanceSquared >= MinAcceptedDistance * MinAcceptedDistance)
             {
                 direction.Normalize();
                 Vector3 normal = s1.Normal;
