@@ -37,6 +37,7 @@ namespace Example
             Materials();
             var root = RadiosityScene();
             var radiosity = Radiosity(root);
+            EvaluationPoints(root, radiosity);
         }
 
         static void RayTracing()
@@ -120,6 +121,21 @@ namespace Example
             Console.WriteLine("wall gained by reflection: {0:0.00} lx in all, {1:0.00} lx at most",
                 wall.Sum(e => e.ReflectedIllumination.X1), wall.Max(e => e.ReflectedIllumination.X1));
             return radiosity;
+        }
+
+        static void EvaluationPoints(GroupNode<Vector3> root, Radiosity radiosity)
+        {
+            Console.WriteLine("== Evaluation points");
+            var points = new List<IEvaluationPoint>
+            {
+                new PlanarEvaluationPoint(root, new Vector3(0, 0, 0), new Vector3(0, 1, 0), 1.0),
+                new SphericEvaluationPoint(root, new Vector3(0, 1, 0), 1.0),
+                new CylindricEvaluationPoint(root, new Vector3(1, 1, 0), new Vector3(0, 1, 0), 1.0),
+            };
+            Console.WriteLine("computed: {0}", radiosity.GetIllumination(points));
+            foreach (var point in points)
+                Console.WriteLine("{0} at {1}: direct {2:0.00} lx, reflected {3:0.00} lx, total {4:0.00} lx", point.GetType().Name, point.Position,
+                    point.DirectIllumination.X1, point.ReflectedIllumination.X1, point.Illumination.X1);
         }
     }
 }
