@@ -38,6 +38,7 @@ namespace Example
             var root = RadiosityScene();
             var radiosity = Radiosity(root);
             EvaluationPoints(root, radiosity);
+            Smoothing(radiosity);
         }
 
         static void RayTracing()
@@ -136,6 +137,20 @@ namespace Example
             foreach (var point in points)
                 Console.WriteLine("{0} at {1}: direct {2:0.00} lx, reflected {3:0.00} lx, total {4:0.00} lx", point.GetType().Name, point.Position,
                     point.DirectIllumination.X1, point.ReflectedIllumination.X1, point.Illumination.X1);
+        }
+
+        static void Smoothing(Radiosity radiosity)
+        {
+            Console.WriteLine("== Smoothing");
+            radiosity.ProgressReporter = null;
+            radiosity.ApplyLightValuesToMeshes();
+            var floor = radiosity.IlluminatedGeometries[0];
+            int before = floor.SurfaceElements.Count();
+            var added = floor.Smooth(20.0).ToList();
+            Console.WriteLine("floor elements: {0} before, {1} after ({2} new)", before, floor.SurfaceElements.Count(), added.Count);
+            Console.WriteLine("computed again: {0}", radiosity.Compute());
+            Console.WriteLine("min {0:0.00} lx, max {1:0.00} lx; new elements from {2:0.00} to {3:0.00} lx", radiosity.MinIllumination, radiosity.MaxIllumination,
+                added.Min(e => e.Illumination.X1), added.Max(e => e.Illumination.X1));
         }
     }
 }

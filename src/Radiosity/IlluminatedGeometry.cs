@@ -58,7 +58,9 @@ namespace LorsaRa.Lighting.Radiosity
       var removedLines = new List<MMLG.IndexLine>();
 
       int countNewElements = 0;
-      for (int i = 0; i < _surfaceElements.Count; i++)
+      // Runs from the last element down: SplitPolygon removes entry i and appends the new faces,
+      // so the faces still to be looked at keep their indices.
+      for (int i = _surfaceElements.Count - 1; i >= 0; i--)
       {
         MMLG.IndexPolygon index = _mesh.ChildrenIndexes[i];
         var illumunationCompontentSums = index.Select(f).ToArray();
