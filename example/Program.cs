@@ -39,6 +39,7 @@ namespace Example
             var radiosity = Radiosity(root);
             EvaluationPoints(root, radiosity);
             Smoothing(radiosity);
+            SaveAndRestore(radiosity);
         }
 
         static void RayTracing()
@@ -151,6 +152,22 @@ namespace Example
             Console.WriteLine("computed again: {0}", radiosity.Compute());
             Console.WriteLine("min {0:0.00} lx, max {1:0.00} lx; new elements from {2:0.00} to {3:0.00} lx", radiosity.MinIllumination, radiosity.MaxIllumination,
                 added.Min(e => e.Illumination.X1), added.Max(e => e.Illumination.X1));
+        }
+
+        static void SaveAndRestore(Radiosity radiosity)
+        {
+            Console.WriteLine("== Saving and restoring");
+            var reader = new Reader();
+            LorsaRa.Lighting.Helper.AddXMLActivators(reader);
+            var restored = (Radiosity)reader.Read(new Writer().Write(radiosity));
+            Console.WriteLine("original: min {0:0.00} lx, max {1:0.00} lx, {2} elements", radiosity.MinIllumination, radiosity.MaxIllumination, radiosity.IlluminatedElements.Count());
+            Console.WriteLine("restored: min {0:0.00} lx, max {1:0.00} lx, {2} elements", restored.MinIllumination, restored.MaxIllumination, restored.IlluminatedElements.Count());
+
+            var material = new IlluminationMaterial(new ColorScRGB(0.8f, 0.4f, 0.2f), null, 1.5, 0.25) { Reflectance = 0.6 };
+            var copy = (IlluminationMaterial)reader.Read(new Writer().Write(material));
+            foreach (var m in new[] { material, copy })
+                Console.WriteLine("{0}: index {1}, shininess {2}, reflectance {3}, spectrum {4}, colour {5}", m == material ? "original" : "restored",
+                    m.RefractiveIndex, m.Shininess, m.Reflectance, m.ReflectanceSpectrum, m.Color);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace LorsaRa.Lighting.Radiosity
   /// Base class for points where the radiosity equation is evaluated.
   /// </summary>
   [Serializable]
-  public abstract class EvaluationPoint : IEvaluationPoint
+  public abstract class EvaluationPoint : IEvaluationPoint, ISerializable
   {
     private ISceneNode<Vector3> _node;
     private double _finalReductionFactor;
