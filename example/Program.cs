@@ -67,7 +67,7 @@ namespace Example
             Console.WriteLine("colour {0}, reflectance {1}: spectrum {2}", material.Color, material.Reflectance, material.ReflectanceSpectrum);
             material.Fill.Color = new ColorScRGB(0, 0, 1);
             Console.WriteLine("colour {0}, reflectance {1}: spectrum {2}", material.Color, material.Reflectance, material.ReflectanceSpectrum);
-            Console.WriteLine("properties: {0}", string.Join(", ", material.AvailableProperties.Select(p => p.Name + " = \"" + p.DisplayName + "\"")));
+            Console.WriteLine("properties: {0}", string.Join(", ", material.AvailableProperties.Select(p => p.Name + " = \"" + (p.DisplayName ?? "(no display text)") + "\"")));
         }
 
         /// <summary>
@@ -119,7 +119,8 @@ namespace Example
             Console.WriteLine("{0} floor and {1} wall elements", floor.Count, wall.Count);
             foreach (var element in floor.Where(e => e.Position.X3 == 0.5 && e.Position.X1 > 0).Concat(wall.Where(e => e.Position.X3 == 0.5)))
                 Console.WriteLine("element at {0}: direct {1:0.00} lx", element.Position, element.DirectIllumination.X1);
-            Console.WriteLine("min {0:0.00} lx, max {1:0.00} lx", radiosity.MinIllumination, radiosity.MaxIllumination);
+            Console.WriteLine("illuminance from {0:0.00} to {1:0.00} lx, brightness from {2:0.00} to {3:0.00}",
+                radiosity.MinIllumination, radiosity.MaxIllumination, radiosity.MinBrightness, radiosity.MaxBrightness);
             Console.WriteLine("wall gained by reflection: {0:0.00} lx in all, {1:0.00} lx at most",
                 wall.Sum(e => e.ReflectedIllumination.X1), wall.Max(e => e.ReflectedIllumination.X1));
             return radiosity;

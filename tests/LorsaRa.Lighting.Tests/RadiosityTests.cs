@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorsaRa.Lighting.Scene.Nodes;
+using LorsaRa.Math.Functions;
 using LorsaRa.Math.LinearAlgebra;
 using LorsaRa.Modelling.Geometries;
 using Xunit;
@@ -42,6 +44,9 @@ namespace LorsaRa.Lighting.Tests
             Assert.Equal(100, last, 6);
             Assert.Equal(new[] { "Radiosity - direct illumination", "Radiosity - reflected illumination" }, texts.Distinct());
             Assert.Equal(scene.Illuminated.SelectMany(g => g.SurfaceElements).Max(e => e.Illumination.X1), radiosity.MaxIllumination);
+            // Brightness is illuminance times the grey reflectance spectrum (0.5, 0.5, 0.5).
+            Assert.Equal(radiosity.MaxIllumination / 2, radiosity.MaxBrightness, 9);
+            Assert.Equal(radiosity.MinIllumination / 2, radiosity.MinBrightness, 9);
 
             var direct = new RadiosityScene();
             var directOnly = direct.Radiosity(0);
@@ -86,6 +91,28 @@ namespace LorsaRa.Lighting.Tests
             Assert.False(scene.Radiosity(1, (progress, text) => ++calls < 30).Compute());
             Assert.Equal(30, calls);
             Assert.True(scene.FloorElementAt(0.5, 0.5).DirectIllumination.X1 > 0);
+        }
+
+        class Failing : IFunction2<double, double>
+        {
+            public double Evaluate(double c, double gamma)
+            {
+                throw new ArithmeticException("no value");
+            }
+        }
+
+        [Fact]
+        public void AFailingCharacteristicIsReportedWithTheCallersText()
+        {
+            var scene = new RadiosityScene();
+            scene.Light.SetLuminousCharacteristic(new Failing());
+            var radiosity = scene.Radiosity();
+
+            Assert.Throws<ArithmeticException>(() => radiosity.Compute());
+            radiosity.GetExceptionInfoMethod = light => "light failed";
+            var e = Assert.Throws<InvalidOperationException>(() => radiosity.Compute());
+            Assert.Equal("light failed", e.Message);
+            Assert.IsType<ArithmeticException>(e.InnerException);
         }
 
         [Fact]

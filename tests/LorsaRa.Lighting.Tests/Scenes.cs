@@ -32,7 +32,7 @@ namespace LorsaRa.Lighting.Tests
     class RadiosityScene
     {
         public readonly GroupNode<Vector3> Root = new GroupNode<Vector3>();
-        public readonly GeometryNode Floor, Wall;
+        public readonly GeometryNode Floor, Wall, Light;
         public List<IlluminatedGeometry> Illuminated;
         public List<LuminescentGeometry> Luminescents;
 
@@ -40,9 +40,9 @@ namespace LorsaRa.Lighting.Tests
         {
             Floor = Add(new Rectangle(new Vector3(-2, 0, -2), new Vector3(0, 0, 4), new Vector3(4, 0, 0)), Grey());
             Wall = Add(new Rectangle(new Vector3(2, 0, -2), new Vector3(0, 0, 4), new Vector3(0, 3, 0)), Grey());
-            var light = Add(new Rectangle(new Vector3(-0.1, 2, -0.1), new Vector3(0.2, 0, 0), new Vector3(0, 0, 0.2)), null);
-            light.SetLuminousCharacteristic(new Lambertian());
-            light.SetLuminousFlux(1000);
+            Light = Add(new Rectangle(new Vector3(-0.1, 2, -0.1), new Vector3(0.2, 0, 0), new Vector3(0, 0, 0.2)), null);
+            Light.SetLuminousCharacteristic(new Lambertian());
+            Light.SetLuminousFlux(1000);
         }
 
         static IlluminationMaterial Grey()
