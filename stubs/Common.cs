@@ -87,7 +87,6 @@ namespace LorsaRa.Common.PropertyDefinitions
     public interface IProperty
     {
         string Name { get; }
-        Type OwnerType { get; }
         bool IsReadOnly { get; }
         /// <summary>
         /// The display text, or null when there is none.
@@ -102,11 +101,11 @@ namespace LorsaRa.Common.PropertyDefinitions
 
     public static class Helper
     {
-        /// <param name="isBrowsable">Whether an editor shows the property.</param>
+        /// <param name="isBrowsable">Kept for the framework's signature; the stand-in has no editor.</param>
         /// <param name="isReadOnly">Whether the property can't be set.</param>
         public static IProperty PropertyOf<TOwner>(string name, bool isBrowsable, bool isReadOnly, ResourceValueBase<string> displayName)
         {
-            return new Property(name, typeof(TOwner), isBrowsable, isReadOnly, displayName);
+            return new Property(name, isReadOnly, displayName);
         }
 
         public static IProperty PropertyOfReadOnly<TOwner>(string name, ResourceValueBase<string> displayName)
@@ -118,18 +117,14 @@ namespace LorsaRa.Common.PropertyDefinitions
         {
             private readonly ResourceValueBase<string> _displayName;
 
-            public Property(string name, Type ownerType, bool isBrowsable, bool isReadOnly, ResourceValueBase<string> displayName)
+            public Property(string name, bool isReadOnly, ResourceValueBase<string> displayName)
             {
                 Name = name;
-                OwnerType = ownerType;
-                IsBrowsable = isBrowsable;
                 IsReadOnly = isReadOnly;
                 _displayName = displayName;
             }
 
             public string Name { get; private set; }
-            public Type OwnerType { get; private set; }
-            public bool IsBrowsable { get; private set; }
             public bool IsReadOnly { get; private set; }
             public string DisplayName { get { return _displayName == null ? null : _displayName.Value; } }
         }
@@ -153,11 +148,6 @@ namespace LorsaRa.Common.Collections
         protected abstract System.Resources.ResourceManager ResourceManager { get; }
 
         public T Value { get { return (T)ResourceManager.GetObject(Name); } }
-
-        public override string ToString()
-        {
-            return Convert.ToString(Value);
-        }
 
         /// <summary>
         /// Rebuilds a value from its stored "Name".
@@ -278,22 +268,21 @@ namespace LorsaRa.Common.Collections
     /// </summary>
     public class DynamicProperty
     {
-        private DynamicProperty(string name, Type ownerType, object defaultValue)
+        private DynamicProperty(string name, object defaultValue)
         {
             Name = name;
-            OwnerType = ownerType;
             DefaultValue = defaultValue;
             ShouldCloneValue = true;
         }
 
         public string Name { get; private set; }
-        public Type OwnerType { get; private set; }
         public object DefaultValue { get; private set; }
         public bool ShouldCloneValue { get; set; }
 
+        /// <param name="ownerType">Kept for the framework's signature; the stand-in keeps no registry.</param>
         public static DynamicProperty Register<T>(string name, Type ownerType, T defaultValue = default(T))
         {
-            return new DynamicProperty(name, ownerType, defaultValue);
+            return new DynamicProperty(name, defaultValue);
         }
     }
 

@@ -286,14 +286,6 @@ namespace LorsaRa.Math.LinearAlgebra.Geometry.D3
         /// </summary>
         public double Length { get; private set; }
 
-        /// <summary>
-        /// The line parameter of <paramref name="point"/>: its distance from Start along Direction.
-        /// </summary>
-        public double Parameter(Vector3 point)
-        {
-            return (point - Start).DotProduct(Direction);
-        }
-
         public void Transform(ITransformation<Vector3, double> transformation)
         {
             Vector3 start = Start;

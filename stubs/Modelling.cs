@@ -395,7 +395,7 @@ namespace LorsaRa.Modelling.Scene.Nodes
         }
 
         public IGeometry<Vector3> Geometry { get; private set; }
-        public IMaterial<Vector3> Material { get; set; }
+        public IMaterial<Vector3> Material { get; private set; }
 
         public override IBoundingBox<Vector3> GlobalBoundingBoxOfThisNode
         {

@@ -14,8 +14,8 @@ namespace LorsaRa.Lighting.GeometricalOptics
         /// <param name="n2">Refractive index of the destination medium</param>
         public static Vector3 RefractionVector(this Vector3 direction, Vector3 normal, double n1, double n2)
         {
-            // When the direction points the same way as the normal (dot product below zero after
-            // sign flip), normal and cosine are flipped so c1 is always non-negative.
+            // When the direction points against the normal (dot product below zero), normal and
+            // cosine are flipped, so the normal points along the direction and c1 is non-negative.
             double c1 = direction.DotProduct(normal);
             if (c1 < 0)
             {

@@ -56,6 +56,22 @@ namespace LorsaRa.Lighting.Tests
         }
 
         [Fact]
+        public void AScenePlacedByATransformationGetsTheSameLight()
+        {
+            var plain = new RadiosityScene();
+            var plainRadiosity = plain.Radiosity();
+            plainRadiosity.Compute();
+            var lifted = new RadiosityScene(1);
+            var liftedRadiosity = lifted.Radiosity();
+
+            Assert.True(liftedRadiosity.Compute());
+
+            Assert.Equal(plain.FloorElementAt(0.5, 0.5).Illumination.X1, lifted.FloorElementAt(0.5, 0.5).Illumination.X1, 9);
+            Assert.Equal(plainRadiosity.MaxIllumination, liftedRadiosity.MaxIllumination, 9);
+            Assert.Equal(plainRadiosity.MinIllumination, liftedRadiosity.MinIllumination, 9);
+        }
+
+        [Fact]
         public void APlateBetweenLightAndFloorCastsAShadow()
         {
             var scene = new RadiosityScene();

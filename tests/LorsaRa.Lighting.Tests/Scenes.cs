@@ -31,16 +31,19 @@ namespace LorsaRa.Lighting.Tests
     /// </summary>
     class RadiosityScene
     {
-        public readonly GroupNode<Vector3> Root = new GroupNode<Vector3>();
+        public readonly GroupNode<Vector3> Root;
         public readonly GeometryNode Floor, Wall, Light;
         public List<IlluminatedGeometry> Illuminated;
         public List<LuminescentGeometry> Luminescents;
 
-        public RadiosityScene()
+        /// <param name="lift">The same scene in world space, modelled <paramref name="lift"/> lower
+        /// in a root group that a translation lifts back.</param>
+        public RadiosityScene(double lift = 0)
         {
-            Floor = Add(new Rectangle(new Vector3(-2, 0, -2), new Vector3(0, 0, 4), new Vector3(4, 0, 0)), Grey());
-            Wall = Add(new Rectangle(new Vector3(2, 0, -2), new Vector3(0, 0, 4), new Vector3(0, 3, 0)), Grey());
-            Light = Add(new Rectangle(new Vector3(-0.1, 2, -0.1), new Vector3(0.2, 0, 0), new Vector3(0, 0, 0.2)), null);
+            Root = new GroupNode<Vector3>(lift == 0 ? null : Transformation.Translation(new Vector3(0, lift, 0)));
+            Floor = Add(new Rectangle(new Vector3(-2, -lift, -2), new Vector3(0, 0, 4), new Vector3(4, 0, 0)), Grey());
+            Wall = Add(new Rectangle(new Vector3(2, -lift, -2), new Vector3(0, 0, 4), new Vector3(0, 3, 0)), Grey());
+            Light = Add(new Rectangle(new Vector3(-0.1, 2 - lift, -0.1), new Vector3(0.2, 0, 0), new Vector3(0, 0, 0.2)), null);
             Light.SetLuminousCharacteristic(new Lambertian());
             Light.SetLuminousFlux(1000);
         }
