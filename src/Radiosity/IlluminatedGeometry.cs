@@ -143,7 +143,10 @@ namespace LorsaRa.Lighting.Radiosity
         
         polygon = new MMLGD3.Polygon(indexPolygonPoints1);
         if (polygon.IsValid == false)
+        {
+          _mesh.RemoveChild(indexPolygonIndex--);
           continue;
+        }
 
         // für das Polygon wird mehrfarbige Polygone Berechnet
         IlluminatedElement illuminatedElement = new IlluminatedElement(
@@ -237,6 +240,7 @@ namespace LorsaRa.Lighting.Radiosity
       {
         // ein Polygon erhält einen Punkt in der Mitte der Fläche und je einen in der Mitte jeder Kante.
         // es ergeben sich vier neue Polygone mit 9 Punkte.
+        int pointsCount = _mesh.Points.Count;
         int index1 = _mesh.Points.AddNotContainedAndFindIndex((polygon.Points[0] + polygon.Points[1]) / 2);
         int index2 = _mesh.Points.AddNotContainedAndFindIndex((polygon.Points[1] + polygon.Points[2]) / 2);
         int index3 = _mesh.Points.AddNotContainedAndFindIndex((polygon.Points[2] + polygon.Points[3]) / 2);
@@ -270,7 +274,8 @@ namespace LorsaRa.Lighting.Radiosity
           removedLines.Add(line4);
         }
         countNewIlluminatedElemenets = 4;
-        countNewMeshIndexPolygons = 5;
+        // A midpoint shared with a neighbour split before is found again, not added.
+        countNewMeshIndexPolygons = _mesh.Points.Count - pointsCount;
       }
       else
       {
@@ -319,8 +324,7 @@ namespace LorsaRa.Lighting.Radiosity
     {
       get
       {
-        // Surface elements are built lazily on first access, one per valid polygon. Invalid
-        // polygons are skipped.
+        // Surface elements are built lazily on first access, one per valid polygon.
         if (_surfaceElements == null)
         {
           var transformationCoordinatesToInilluminatedGeometryNode = _mesh.Transformation;
@@ -355,8 +359,13 @@ namespace LorsaRa.Lighting.Radiosity
           {
             MMLG.IndexPolygon p = _mesh.ChildrenIndexes[i];
             MMLG.D3.Polygon polygon = new Math.LinearAlgebra.Geometry.D3.Polygon(p.GetValues(points).ToArray());
+            // An invalid polygon gets no element and leaves the mesh, so child i stays paired with
+            // element i.
             if (polygon.IsValid == false)
+            {
+              _mesh.RemoveChild(i--);
               continue;
+            }
 
             IlluminatedElement illuminatedElement = new IlluminatedElement(
               polygon.Area, polygon.Middle, polygon.Plane.Normal, this);
@@ -429,7 +438,7 @@ namespace LorsaRa.Lighting.Radiosity
     {
       var pointsChannel = _mesh.PointsChannel<Vector3>("Illumination");
       Common.Collections.Channel<string, Vector3> childrenChannel = _mesh.ChildrenChannel<Vector3>("Illumination");
-      // The face channel is cleared and then refilled by index with one value per surface element.
+      // The face channel is cleared and then refilled with one value per surface element.
       if (childrenChannel != null)
       {
         childrenChannel.Data.Clear();
@@ -447,7 +456,7 @@ namespace LorsaRa.Lighting.Radiosity
         {
           IlluminatedElement e = _surfaceElements[i];
 
-          childrenChannel[i] = e.Illumination;
+          childrenChannel.Add(e.Illumination);
         }
       }
 

@@ -470,9 +470,9 @@ namespace LorsaRa.Lighting.Radiosity
             // coordinate.
             var opticalCos = light.OpticalAxis.AngleNormalized(direction);
             // The cross product with the optical axis gives a vector normal to the plane holding
-            // both, whose angle to C90 fixes the azimuth.
+            // both, whose angle to C90 fixes the azimuth; it is normalized for AngleNormalized.
             Vector3 direction2 = direction.CrossProduct(light.OpticalAxis);
-            var c90cos = light.C90.AngleNormalized(direction2);
+            var c90cos = light.C90.AngleNormalized(direction2.Normalized);
 
             //c90 cross light optical axis gives gamma=0
             var dirProd = light.C90.CrossProduct(direction2);

@@ -4,6 +4,7 @@ using System.Linq;
 using LorsaRa.Lighting.Scene.Nodes;
 using LorsaRa.Math.Functions;
 using LorsaRa.Math.LinearAlgebra;
+using LorsaRa.Math.LinearAlgebra.Geometry;
 using LorsaRa.Modelling.Geometries;
 using Xunit;
 
@@ -136,11 +137,13 @@ namespace LorsaRa.Lighting.Tests
         {
             var scene = new RadiosityScene();
             var radiosity = scene.Radiosity();
+            var mesh = scene.Floor.IlluminatedMesh();
+            // A degenerate face first in the mesh gets no element; each other face keeps its own.
+            mesh.ChildrenIndexes.Insert(0, new IndexPolygon(new[] { 0, 1, 0 }));
             radiosity.Compute();
 
             radiosity.ApplyLightValuesToMeshes();
 
-            var mesh = scene.Floor.IlluminatedMesh();
             var channel = mesh.PointsChannel<Vector3>("Illumination");
             var elements = scene.Illuminated[0].SurfaceElements.ToList();
             Vector3 Around(Vector3 point) => elements.Where(e => e.Position.DistanceSquared(point) < 0.6).Aggregate(Vector3.Zero, (a, e) => a + e.Illumination);

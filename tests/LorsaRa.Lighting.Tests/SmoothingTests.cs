@@ -55,6 +55,8 @@ namespace LorsaRa.Lighting.Tests
 
             var used = mesh.ChildrenIndexes.SelectMany(p => p.Data).Distinct().Select(i => mesh.Points[i]).ToList();
             Assert.Equal(3, mesh.ChildrenIndexes.Count(p => p.Data.Count == 5));
+            // The two splits share an edge midpoint; the points channel grows by the points added.
+            Assert.Equal(mesh.Points.Count, mesh.PointsChannel<Vector3>("Illumination").Data.Count);
             foreach (var face in mesh.ChildrenIndexes)
             {
                 for (int k = 0; k < face.Data.Count; k++)
