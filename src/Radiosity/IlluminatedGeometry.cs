@@ -28,7 +28,6 @@ namespace LorsaRa.Lighting.Radiosity
     private double _finalReductionFactor;
 
     public IlluminatedGeometry(MMLGD3.PolygonMesh mesh, GN.IGeometryNode<Vector3> node, double reductionFactor, double finalReductionFactor)
-      : base()
     {
       // A node whose geometry is not convex is flagged as self-intersecting, because its faces can
       // face and light each other.
@@ -53,7 +52,7 @@ namespace LorsaRa.Lighting.Radiosity
       
       // Brightness of a point is the sum of its three components, so a polygon's spread is
       // measured on that sum.
-      Func<int, double> f = x => illuminationChannel.Data[x].SumComponent();
+      Func<int, double> componentSum = x => illuminationChannel.Data[x].SumComponent();
 
       var removedLines = new List<MMLG.IndexLine>();
 
@@ -63,9 +62,9 @@ namespace LorsaRa.Lighting.Radiosity
       for (int i = _surfaceElements.Count - 1; i >= 0; i--)
       {
         MMLG.IndexPolygon index = _mesh.ChildrenIndexes[i];
-        var illumunationCompontentSums = index.Select(f).ToArray();
-        var max = illumunationCompontentSums.Max();
-        var min = illumunationCompontentSums.Min();
+        var illuminationComponentSums = index.Select(componentSum).ToArray();
+        var max = illuminationComponentSums.Max();
+        var min = illuminationComponentSums.Min();
         // The limit is tripled because three components are summed. For example, maxDifference 0.1
         // splits a polygon whose point sums range from 0.2 to 0.55, since the spread of 0.35
         // exceeds 0.3.
@@ -78,7 +77,7 @@ namespace LorsaRa.Lighting.Radiosity
       // removedLines now holds only the edges that were split on one side. An edge shared by two
       // split polygons was added and then removed again. Each neighbour still using such an edge
       // gets the new midpoint inserted, so no T-junction remains.
-      foreach (MMLG.IndexLine vec in removedLines)
+      foreach (MMLG.IndexLine removedLine in removedLines)
       {
         foreach (var index in _mesh.ChildrenIndexes)
         {
@@ -91,17 +90,17 @@ namespace LorsaRa.Lighting.Radiosity
             if (indexB >= index.Data.Count)
               indexB = 0;
             MMLG.IndexLine il = new MMLG.IndexLine(index.Data[indexA], index.Data[indexB]);
-            if (vec.Equals(il))
+            if (removedLine.Equals(il))
             {
               Vector3 a = _mesh.Points[il.Index1];
               Vector3 b = _mesh.Points[il.Index2];
               Vector3 middle = (a + b) / 2;
               // The midpoint is found by exact equality. It exists only if the quad split added
               // it, so an edge of a triangle split finds no match and stays unchanged.
-              var index2 = _mesh.Points.IndexOf(middle);
-              if (index2 >= 0)
+              var middleIndex = _mesh.Points.IndexOf(middle);
+              if (middleIndex >= 0)
               {
-                index.Data.Insert(indexB, index2);
+                index.Data.Insert(indexB, middleIndex);
               }
             }
           }
@@ -113,35 +112,32 @@ namespace LorsaRa.Lighting.Radiosity
       // Points are taken from mesh space into global space: first the mesh transformation, then
       // the node's global transformation. Without a mesh transformation, the global one is used
       // alone.
-      var transformationCoordinatesToInilluminatedGeometryNode = _mesh.Transformation;
-      ITransformation<Vector3, double> transformationPointsToInilluminatedGeometryNode;
-      if (transformationCoordinatesToInilluminatedGeometryNode != null)
+      ITransformation<Vector3, double> meshToGlobalTransformation = _mesh.Transformation;
+      if (meshToGlobalTransformation != null)
       {
-        transformationCoordinatesToInilluminatedGeometryNode.Append(Node.GlobalTransformation);
-        
-        transformationPointsToInilluminatedGeometryNode = transformationCoordinatesToInilluminatedGeometryNode;
+        meshToGlobalTransformation.Append(Node.GlobalTransformation);
       }
       else
       {
-        transformationPointsToInilluminatedGeometryNode = Node.GlobalTransformation;
+        meshToGlobalTransformation = Node.GlobalTransformation;
       }
 
       // New polygons are appended at the end of the mesh, so only the last countNewElements
       // children get new surface elements.
-      var count1 = _mesh.ChildrenIndexes.Count - countNewElements;
+      var firstNewChildIndex = _mesh.ChildrenIndexes.Count - countNewElements;
 
-      for(int indexPolygonIndex = count1; indexPolygonIndex < _mesh.ChildrenIndexes.Count; indexPolygonIndex++)
+      for(int indexPolygonIndex = firstNewChildIndex; indexPolygonIndex < _mesh.ChildrenIndexes.Count; indexPolygonIndex++)
       {
         // für diese Polygone als einzige Mehrfarbige Oberflächenberechnen und An deren Oberflächenelementen koppeln.
 
         MMLG.IndexPolygon indexPolygon = _mesh.ChildrenIndexes[indexPolygonIndex];
 
-        var indexPolygonPoints1 = indexPolygon.GetValues(_mesh.Points).ToArray();
+        var indexPolygonPoints = indexPolygon.GetValues(_mesh.Points).ToArray();
 
-        if (transformationPointsToInilluminatedGeometryNode != null)
-          MML.Helper.TransformPoints(indexPolygonPoints1, transformationPointsToInilluminatedGeometryNode);
+        if (meshToGlobalTransformation != null)
+          MML.Helper.TransformPoints(indexPolygonPoints, meshToGlobalTransformation);
         
-        polygon = new MMLGD3.Polygon(indexPolygonPoints1);
+        polygon = new MMLGD3.Polygon(indexPolygonPoints);
         if (polygon.IsValid == false)
         {
           _mesh.RemoveChild(indexPolygonIndex--);
@@ -153,7 +149,7 @@ namespace LorsaRa.Lighting.Radiosity
           polygon.Area, polygon.Middle, polygon.Plane.Normal, this);
 
         // Middle auf die Geometrieknotenverschiebung verschieben
-        MMLGD3.Line line = new Math.LinearAlgebra.Geometry.D3.Line(illuminatedElement.Position, illuminatedElement.Normal);
+        MMLGD3.Line line = new MMLGD3.Line(illuminatedElement.Position, illuminatedElement.Normal);
         // Intersection runs in the node's local space, where Node.Geometry is defined. The hit is
         // then transformed back to global space.
         if (Node.GlobalTransformation != null)
@@ -202,8 +198,8 @@ namespace LorsaRa.Lighting.Radiosity
       MMLG.IndexPolygon indexPolygon = _mesh.ChildrenIndexes[index];
       MMLGD3.Polygon polygon = _mesh[index];
       
-      int countNewIlluminatedElemenets = 0;
-      int countNewMeshIndexPolygons = 0;
+      int countNewIlluminatedElements = 0;
+      int countNewMeshPoints = 0;
       if (polygon.Points.Count == 3)
       {
         // ein Polygon kann einen Punkt in die Mitte setzen.
@@ -233,8 +229,8 @@ namespace LorsaRa.Lighting.Radiosity
         {
           removedLines.Add(line3);
         }
-        countNewIlluminatedElemenets = 3;
-        countNewMeshIndexPolygons = 1;
+        countNewIlluminatedElements = 3;
+        countNewMeshPoints = 1;
       }
       else if (polygon.Points.Count == 4)
       {
@@ -273,9 +269,9 @@ namespace LorsaRa.Lighting.Radiosity
         {
           removedLines.Add(line4);
         }
-        countNewIlluminatedElemenets = 4;
+        countNewIlluminatedElements = 4;
         // A midpoint shared with a neighbour split before is found again, not added.
-        countNewMeshIndexPolygons = _mesh.Points.Count - pointsCount;
+        countNewMeshPoints = _mesh.Points.Count - pointsCount;
       }
       else
       {
@@ -287,7 +283,7 @@ namespace LorsaRa.Lighting.Radiosity
       if(_mesh.ChildrenChannels != null)
       foreach (var item in _mesh.ChildrenChannels)
       {
-        for (var j = 0; j < countNewIlluminatedElemenets; j++)
+        for (var j = 0; j < countNewIlluminatedElements; j++)
         {
           item.Add(item[index]);
         }
@@ -296,7 +292,7 @@ namespace LorsaRa.Lighting.Radiosity
       if (_mesh.PointsChannels != null)
         foreach (var item in _mesh.PointsChannels)
         {
-          for (var j = 0; j < countNewMeshIndexPolygons; j++)
+          for (var j = 0; j < countNewMeshPoints; j++)
           {
             item.AddDefault();
           }
@@ -307,7 +303,7 @@ namespace LorsaRa.Lighting.Radiosity
       _mesh.RemoveChild(index);
       _surfaceElements.RemoveAt(index);
 
-      return countNewIlluminatedElemenets;
+      return countNewIlluminatedElements;
     }
 
     public bool SelfIntersect
@@ -327,21 +323,18 @@ namespace LorsaRa.Lighting.Radiosity
         // Surface elements are built lazily on first access, one per valid polygon.
         if (_surfaceElements == null)
         {
-          var transformationCoordinatesToInilluminatedGeometryNode = _mesh.Transformation;
-          ITransformation<Vector3, double> transformationPointsToInilluminatedGeometryNode;
-          if (transformationCoordinatesToInilluminatedGeometryNode != null)
+          ITransformation<Vector3, double> meshToGlobalTransformation = _mesh.Transformation;
+          if (meshToGlobalTransformation != null)
           {
-            transformationCoordinatesToInilluminatedGeometryNode.Append(Node.GlobalTransformation);
-            
-            transformationPointsToInilluminatedGeometryNode = transformationCoordinatesToInilluminatedGeometryNode;
+            meshToGlobalTransformation.Append(Node.GlobalTransformation);
           }
           else
           {
-            transformationPointsToInilluminatedGeometryNode = Node.GlobalTransformation;
+            meshToGlobalTransformation = Node.GlobalTransformation;
           }
 
           IList<Vector3> points;
-          if (transformationPointsToInilluminatedGeometryNode == null)
+          if (meshToGlobalTransformation == null)
           {
             points = _mesh.Points;
           }
@@ -351,14 +344,14 @@ namespace LorsaRa.Lighting.Radiosity
             // space.
             points = _mesh.Points.ToArray();
 
-            MML.Helper.TransformPoints(points, transformationPointsToInilluminatedGeometryNode);
+            MML.Helper.TransformPoints(points, meshToGlobalTransformation);
           }
 
           _surfaceElements = new List<IlluminatedElement>(_mesh.ChildrenIndexes.Count);
           for (int i = 0; i < _mesh.ChildrenIndexes.Count; i++)
           {
             MMLG.IndexPolygon p = _mesh.ChildrenIndexes[i];
-            MMLG.D3.Polygon polygon = new Math.LinearAlgebra.Geometry.D3.Polygon(p.GetValues(points).ToArray());
+            MMLGD3.Polygon polygon = new MMLGD3.Polygon(p.GetValues(points).ToArray());
             // An invalid polygon gets no element and leaves the mesh, so child i stays paired with
             // element i.
             if (polygon.IsValid == false)
@@ -452,7 +445,7 @@ namespace LorsaRa.Lighting.Radiosity
       }
       if (childrenChannel != null)
       {
-        for (int i = 0; i < _surfaceElements.Count(); i++)
+        for (int i = 0; i < _surfaceElements.Count; i++)
         {
           IlluminatedElement e = _surfaceElements[i];
 
@@ -464,7 +457,7 @@ namespace LorsaRa.Lighting.Radiosity
       {
         // jedem Punkt die mittlere Span aus allen umgebenen Oberflächenzentrumspunktspan(Horizontalbeleuchtung) zuordnen.
         int count = _mesh.Points.Count;
-        int[] weighteds = new int[count];
+        int[] faceCounts = new int[count];
         // The points channel is resized to one entry per mesh point, or zeroed if its size already
         // matches, so that averages start from zero.
         if (pointsChannel.Data.Count != count)
@@ -472,14 +465,14 @@ namespace LorsaRa.Lighting.Radiosity
           pointsChannel.Clear();
           for (int i = 0; i < count; i++)
           {
-            pointsChannel.Add(Math.LinearAlgebra.Vector3.Zero);
+            pointsChannel.Add(Vector3.Zero);
           }
         }
         else
         {
           for (int i = 0; i < count; i++)
           {
-            pointsChannel[i] = Math.LinearAlgebra.Vector3.Zero;
+            pointsChannel[i] = Vector3.Zero;
           }
         }
         // Each point gets the mean illumination of the faces that use it. For example, a point
@@ -493,15 +486,15 @@ namespace LorsaRa.Lighting.Radiosity
           {
             pointsChannel.Data[poly.Data[j]] = pointsChannel.Data[poly.Data[j]] + e.Illumination;
 
-            weighteds[poly.Data[j]]++;
+            faceCounts[poly.Data[j]]++;
           }
         }
         for (int i = 0; i < pointsChannel.Data.Count; i++)
         {
           // Points used by no face keep zero and are not divided.
-          if (weighteds[i] != 0)
+          if (faceCounts[i] != 0)
           {
-            pointsChannel.Data[i] = pointsChannel.Data[i] / weighteds[i];
+            pointsChannel.Data[i] = pointsChannel.Data[i] / faceCounts[i];
           }
         }
       }
