@@ -468,28 +468,28 @@ namespace LorsaRa.Lighting.Radiosity
         {
             // Polar angle of the direction from the optical axis, used as the second curve
             // coordinate.
-            var opticalCos = light.OpticalAxis.AngleNormalized(direction);
+            var gamma = light.OpticalAxis.AngleNormalized(direction);
             // The cross product with the optical axis gives a vector normal to the plane holding
             // both, whose angle to C90 fixes the azimuth; it is normalized for AngleNormalized.
-            Vector3 direction2 = direction.CrossProduct(light.OpticalAxis);
-            var c90cos = light.C90.AngleNormalized(direction2.Normalized);
+            Vector3 planeNormal = direction.CrossProduct(light.OpticalAxis);
+            var cAngle = light.C90.AngleNormalized(planeNormal.Normalized);
 
             //c90 cross light optical axis gives gamma=0
-            var dirProd = light.C90.CrossProduct(direction2);
+            var dirProd = light.C90.CrossProduct(planeNormal);
 
             //determine plane of light optical axis rotation
             if (dirProd.DotProduct(light.OpticalAxis) > 0)
             {
                 // An angle from AngleNormalized covers only 0 to pi, so the sign test mirrors the
                 // other half-turn to give a full 0 to 2 pi azimuth.
-                c90cos = AngleHelper.PITwo - c90cos;
+                cAngle = AngleHelper.PITwo - cAngle;
             }
 
 
             double I = 0;
             try
             {
-                I = light.LuminousCharacteristic.Evaluate(c90cos, opticalCos);
+                I = light.LuminousCharacteristic.Evaluate(cAngle, gamma);
             }
             catch (Exception exc)
             {
