@@ -78,7 +78,6 @@ namespace LorsaRa.Lighting.Radiosity
       LuminescentGeometry.SurfaceLevel sl;
       double illum;
       Vector3 normal;
-      double element;
       foreach( LuminescentGeometry lg in radiosity.LuminescentGeometries )
       {
         sqrDistance = lg.BoundingBox.Position.DistanceSquared( Position );
@@ -87,8 +86,7 @@ namespace LorsaRa.Lighting.Radiosity
         foreach( LuminescentElement se in sl.SurfaceElements )
         {
           normal = GetNormal( se.Position );
-          element = radiosity.CleanLightIlluminance( lg, se, Position, normal );
-          illum += element;
+          illum += radiosity.CleanLightIlluminance( lg, se, Position, normal );
         }
         illuminance += illum;
         direct += illum * lg.ReductionFactor;
@@ -107,10 +105,8 @@ namespace LorsaRa.Lighting.Radiosity
     {
       Vector3 incident;
       Vector3 normal;
-      Vector3 btmp = Position - sourcePosition;
-      incident = btmp.Normalized;
-      Vector3 tmp = incident.CrossProduct( AxisDirection );
-      normal = tmp.CrossProduct( AxisDirection ).Normalized;
+      incident = ( Position - sourcePosition ).Normalized;
+      normal = incident.CrossProduct( AxisDirection ).CrossProduct( AxisDirection ).Normalized;
       // The double cross product may point away from the source; it is flipped so that it faces
       // it.
       if( normal.DotProduct( -incident ) < 0.0 )

@@ -4,7 +4,7 @@ using LorsaRa.Math.LinearAlgebra;
 namespace LorsaRa.Lighting.Radiosity
 {
 	/// <summary>
-	/// LorsaRa.Lighting.Radiosity.IEvaluationPoint
+	/// A point where a radiosity computation evaluates direct and reflected illumination.
 	/// </summary>
 	public interface IEvaluationPoint
 	{

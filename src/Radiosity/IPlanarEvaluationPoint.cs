@@ -4,7 +4,7 @@ using LorsaRa.Modelling.Scene.Nodes;
 namespace LorsaRa.Lighting.Radiosity
 {
 	/// <summary>
-	/// LorsaRa.Lighting.Radiosity.IPlanarEvaluationPoint
+	/// An evaluation point on a plane.
 	/// </summary>
 	public interface IPlanarEvaluationPoint : IEvaluationPoint
 	{

@@ -78,7 +78,6 @@ namespace LorsaRa.Lighting.Radiosity
       double sqrDistance;
       LuminescentGeometry.SurfaceLevel sl;
       double illum;
-      double element;
       foreach( LuminescentGeometry lg in radiosity.LuminescentGeometries )
       {
         sqrDistance = lg.BoundingBox.Position.DistanceSquared( Position );
@@ -86,8 +85,7 @@ namespace LorsaRa.Lighting.Radiosity
         illum = 0.0;
         foreach( LuminescentElement se in sl.SurfaceElements )
         {
-          element = radiosity.CleanLightIlluminance( lg, se, this );
-          illum += element;
+          illum += radiosity.CleanLightIlluminance( lg, se, this );
         }
         illuminance += illum;
         direct += illum * lg.ReductionFactor;
@@ -181,11 +179,11 @@ namespace LorsaRa.Lighting.Radiosity
       {
         IGeometryNode<Vector3> currentNode = nodes[ i ];
         IMeshable<ISurfaceMeshParameters<Vector3>, Vector3> meshableNode = currentNode.Geometry as IMeshable<ISurfaceMeshParameters<Vector3>, Vector3>;
-        IFunction2<double, double> lichtverteilungskurve = currentNode.LuminousCharacteristic();
+        IFunction2<double, double> luminousCharacteristic = currentNode.LuminousCharacteristic();
         // The luminous flux is scaled by 1/1000; for example, a flux of 2500 gives a correction of
         // 2.5.
-        double lichtstarkeCorrection = currentNode.LuminousFlux() / 1000.0;
-        yield return new LuminescentGeometry( meshableNode.ToEnumerable(), currentNode, lichtverteilungskurve, lichtstarkeCorrection, new double[] { 1.0 }, 1.0, 10.0 );
+        double luminousIntensityCorrection = currentNode.LuminousFlux() / 1000.0;
+        yield return new LuminescentGeometry( meshableNode.ToEnumerable(), currentNode, luminousCharacteristic, luminousIntensityCorrection, new double[] { 1.0 }, 1.0, 10.0 );
       }
     }
   }
