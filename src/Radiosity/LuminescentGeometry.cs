@@ -86,15 +86,15 @@ namespace LorsaRa.Lighting.Radiosity
         /// </summary>
         public SurfaceLevel SurfaceElements(double distSq)
         {
-            var first = _surfaceLevels.First();
+            var level = _surfaceLevels.First();
             foreach (var entry in _surfaceLevels.Skip(1))
             {
                 if (entry.Key > distSq)
                     break;
 
-                first = entry;
+                level = entry;
             }
-            return first.Value;
+            return level.Value;
         }
 
         public void Serialize(ISerializationData data)
@@ -122,16 +122,16 @@ namespace LorsaRa.Lighting.Radiosity
 
             public void FillProperties(IDeserializationData data, object item)
             {
-                var reader = item as LuminescentGeometry;
-                reader._node = data.GetPropertyValue("Node", default(ISceneNode<Vector3>));
-                reader._totalFlux = data.GetPropertyValue("TotalFlux", default(double));
-                reader._surfaceLevels = data.GetPropertyValue("_surfaceLevels", default(SortedDictionary<double, SurfaceLevel>));
-                reader._luminousCharacteristic = data.GetPropertyValue("LuminousCharacteristic", default(IFunction2<double, double>));
-                reader._boundingBox = data.GetPropertyValue("BoundingBox", default(IBoundingBox<Vector3>));
-                reader._c90 = data.GetPropertyValue("C90", default(Vector3));
-                reader._c0 = data.GetPropertyValue("C0", default(Vector3));
-                reader._opticalAxis = data.GetPropertyValue("OpticalAxis", default(Vector3));
-                reader._reductionFactor = data.GetPropertyValue("ReductionFactor", default(double));
+                var geometry = item as LuminescentGeometry;
+                geometry._node = data.GetPropertyValue("Node", default(ISceneNode<Vector3>));
+                geometry._totalFlux = data.GetPropertyValue("TotalFlux", default(double));
+                geometry._surfaceLevels = data.GetPropertyValue("_surfaceLevels", default(SortedDictionary<double, SurfaceLevel>));
+                geometry._luminousCharacteristic = data.GetPropertyValue("LuminousCharacteristic", default(IFunction2<double, double>));
+                geometry._boundingBox = data.GetPropertyValue("BoundingBox", default(IBoundingBox<Vector3>));
+                geometry._c90 = data.GetPropertyValue("C90", default(Vector3));
+                geometry._c0 = data.GetPropertyValue("C0", default(Vector3));
+                geometry._opticalAxis = data.GetPropertyValue("OpticalAxis", default(Vector3));
+                geometry._reductionFactor = data.GetPropertyValue("ReductionFactor", default(double));
             }
         }
 
@@ -149,13 +149,12 @@ namespace LorsaRa.Lighting.Radiosity
             _surfaceLevels = new SortedDictionary<double, SurfaceLevel>();
             foreach (var distance in distanceSteps)
             {
-                var dist = (double)distance;
                 var area = 0.0;
                 var elements = new List<LuminescentElement>();
-                var sDist = dist * dist;
+                var squaredDistance = distance * distance;
                 // The mesh step grows with distance, so farther levels are coarser. Distance 2
                 // with divisionFactor 4 gives step 0.5.
-                var step = dist / divisionFactor;
+                var step = distance / divisionFactor;
                 // create surface elements from geometry, compute normals
                 var parameters = MeshParameters(step);            
                 foreach (var geometry in geometries)
@@ -179,16 +178,15 @@ namespace LorsaRa.Lighting.Radiosity
                     }
                     for (int i = 0; i < polyGeometry.ChildrenIndexes.Count; i++)
                     {
-                        var idxs = polyGeometry.ChildrenIndexes[i];
+                        var indexPolygon = polyGeometry.ChildrenIndexes[i];
                         // Each child index set selects one polygon from the transformed points.
-                        var poly = new Polygon(new NotifyChangeList<Vector3>( idxs.GetValues(points), false));
+                        var poly = new Polygon(new NotifyChangeList<Vector3>( indexPolygon.GetValues(points), false));
                         
-                        var sArea = poly.Area;
-                        area += sArea;
+                        var elementArea = poly.Area;
+                        area += elementArea;
                         // The index counts from zero within each geometry, so it can repeat across
                         // geometries in one level.
-                        var c = new LuminescentElement(i, poly.Middle, poly.Plane.Normal, sArea);
-                        elements.Add(c);
+                        elements.Add(new LuminescentElement(i, poly.Middle, poly.Plane.Normal, elementArea));
                     }                   
                 }
                 // The fractions of a level sum to 1. A total area of zero makes them NaN.
@@ -197,7 +195,7 @@ namespace LorsaRa.Lighting.Radiosity
                     element.AreaFraction = element.Area / area;
                 }
                 // Keyed by squared distance, so lookups can compare squared distances directly.
-                _surfaceLevels.Add(sDist, new SurfaceLevel(elements, area));
+                _surfaceLevels.Add(squaredDistance, new SurfaceLevel(elements, area));
             }
         }
 
@@ -206,12 +204,11 @@ namespace LorsaRa.Lighting.Radiosity
             SurfaceMeshParameters<Vector3> parameters = null;
             if (!_meshParametersCache.TryGetValue(step, out parameters))
             {                                                               
-                var cMesh = new UniformParametricCurveMesher(step);
+                var curveMesher = new UniformParametricCurveMesher(step);
                 // Curve and surface meshers share the same step, and both channel sets declare
                 // position only.
-                var sMesh = new UniformParametricSurfaceMesher(step, triangleSizeByArea: true);
-                var cChannel = new ChannelSetDeclaration<Vector3>(CommonChannels<Vector3>.Position);
-                parameters = new SurfaceMeshParameters<Vector3>(cMesh, sMesh, cChannel,
+                var surfaceMesher = new UniformParametricSurfaceMesher(step, triangleSizeByArea: true);
+                parameters = new SurfaceMeshParameters<Vector3>(curveMesher, surfaceMesher, new ChannelSetDeclaration<Vector3>(CommonChannels<Vector3>.Position),
                                                                 new ChannelSetDeclaration<Vector3>(CommonChannels<Vector3>.Position));
                 _meshParametersCache[step] = parameters;
             }
