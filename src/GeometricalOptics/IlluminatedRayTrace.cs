@@ -13,10 +13,10 @@ namespace LorsaRa.Lighting.GeometricalOptics
         /// The default index is the medium assumed when a ray leaves a material whose index equals
         /// the current one.
         /// </summary>
-        private double _defaultRefractiveIndex = 1;
-        private double _actualRefractiveIndex = 1;
+        private double _defaultRefractiveIndex = RefractiveIndexes.Vacuum;
+        private double _actualRefractiveIndex = RefractiveIndexes.Vacuum;
 
-        public IlluminatedRayTrace(ISceneNode<Math.LinearAlgebra.Vector3> scene, double defaultRefractiveIndex = 1.0, double actualRefractiveIndex = 1.0)
+        public IlluminatedRayTrace(ISceneNode<Math.LinearAlgebra.Vector3> scene, double defaultRefractiveIndex = RefractiveIndexes.Vacuum, double actualRefractiveIndex = RefractiveIndexes.Vacuum)
             : base(scene)
         {
             _defaultRefractiveIndex = defaultRefractiveIndex;

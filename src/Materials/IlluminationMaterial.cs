@@ -49,10 +49,10 @@ namespace LorsaRa.Lighting.Materials
         /// An index below 1 or shininess outside [0, 1] throws; reflectance starts at 0, so the
         /// initial spectrum is all zero.
         /// </summary>
-        public IlluminationMaterial(ColorScRGB color, ISurfaceMeshParameters<Vector3> meshParameters, double refractiveIndex = 1.0, double shininess = 0.0)
+        public IlluminationMaterial(ColorScRGB color, ISurfaceMeshParameters<Vector3> meshParameters, double refractiveIndex = RefractiveIndexes.Vacuum, double shininess = 0.0)
             : base(SurfaceModes.Both, new Modelling.Materials.ColorBrush(color), meshParameters, null)
         {
-            if (refractiveIndex < 1.0)
+            if (refractiveIndex < RefractiveIndexes.Vacuum)
                 throw new ArgumentOutOfRangeException("Refractive index should be greater or equal than 1.0");
             if (shininess < 0.0 || shininess > 1.0)
                 throw new ArgumentOutOfRangeException("Shininess should be between 0.0 and 1.0");
@@ -116,7 +116,7 @@ namespace LorsaRa.Lighting.Materials
             {
                 // Validation runs before SetValue, so an invalid value never reaches the field or
                 // fires change notification.
-                if (value < 1.0)
+                if (value < RefractiveIndexes.Vacuum)
                     throw new ArgumentOutOfRangeException("Refractive index should be greater or equal than 1.0");
 
                 this.SetValue(
