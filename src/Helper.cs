@@ -33,7 +33,7 @@ namespace LorsaRa.Lighting
         /// </summary>
         public static void AddXMLActivators(IReader reader)
         {
-            reader.Activators[typeof(LorsaRa.Lighting.Materials.IlluminationMaterial).ToString()] = new Materials.IlluminationMaterial.Activator();
+            reader.Activators[typeof(Materials.IlluminationMaterial).ToString()] = new Materials.IlluminationMaterial.Activator();
 
 
             reader.Activators[typeof(Radiosity.Radiosity).ToString()] = new Radiosity.Radiosity.Activator();

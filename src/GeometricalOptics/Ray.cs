@@ -42,9 +42,8 @@ namespace LorsaRa.Lighting.GeometricalOptics
                 // Among all hits, the one nearest the ray start wins; with no hit null is
                 // returned.
                 var closest = allHits.ClosestNode(this.Path.Start);
-                RayIntersection<N> actRayIntersection = new RayIntersection<N>(
+                return new RayIntersection<N>(
                     closest.Item2.Point, closest.Item2.Normal, (N)closest.Item1);
-                return actRayIntersection;
             }
             else
                 return null;

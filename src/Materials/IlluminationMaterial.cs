@@ -324,13 +324,13 @@ namespace LorsaRa.Lighting.Materials
             {
                 base.FillProperties(data, item);
 
-                var it = item as IlluminationMaterial;
+                var material = item as IlluminationMaterial;
                 // Fields are assigned directly, skipping range checks, change notification and
                 // spectrum recomputation.
-                it._refractiveIndex = data.GetPropertyValue<double>("RefractiveIndex");
-                it._shininess = data.GetPropertyValue<double>("Shininess");
-                it._reflectance = data.GetPropertyValue<double>("Reflectance");
-                it._reflectanceSpectrum = data.GetPropertyValue<Vector3>("ReflectanceSpectrum");
+                material._refractiveIndex = data.GetPropertyValue<double>("RefractiveIndex");
+                material._shininess = data.GetPropertyValue<double>("Shininess");
+                material._reflectance = data.GetPropertyValue<double>("Reflectance");
+                material._reflectanceSpectrum = data.GetPropertyValue<Vector3>("ReflectanceSpectrum");
             }
         }
     }

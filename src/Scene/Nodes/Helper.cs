@@ -17,7 +17,7 @@ namespace LorsaRa.Lighting.Scene.Nodes
 		/// <summary>
 		/// Defaults to 0.0, so a node never given a flux reads as emitting nothing.
 		/// </summary>
-		public static readonly DynamicProperty LuminousFluxProperty = DynamicProperty.Register("LuminousFlux", typeof(DynamicProperties), (double)0.0);
+		public static readonly DynamicProperty LuminousFluxProperty = DynamicProperty.Register("LuminousFlux", typeof(DynamicProperties), 0.0);
 
 		static Helper()
 		{
